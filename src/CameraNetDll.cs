@@ -73,8 +73,8 @@ namespace Lotus
     public class LotusLog
     {
         /// <summary>
-        /// Native code would call this with each log line; LogMethod matches its signature and adds
-        /// a prefix.
+        /// Native code calls this with each log line; LogMethod matches its signature and adds a
+        /// prefix.
         /// </summary>
         internal
         delegate void LogCallback(string message);
@@ -88,9 +88,13 @@ namespace Lotus
         [DllImport(LotusCameraLib.lotus_camera)]
         internal static extern void native_log_AddFilter(string filter);
 
+        // Held here so that the collector cannot free it while native code holds the pointer.
+        private static readonly LogCallback _logCallback = LogMethod;
+
         public static void
         Enable(bool enable)
         {
+            native_log_registerLogCallback(_logCallback);
             native_log_enable(enable);
         }
         public static void
@@ -121,6 +125,7 @@ namespace Lotus
         public delegate void OnPhotoFrameAvaliableNativeCallback(System.IntPtr frameData, int width, int height, int format, int size);
         public delegate void OnPhotoFrameAvaliableCallback(CameraFrame capturedFrame);
         private OnPhotoFrameAvaliableCallback _callback;
+        private OnPhotoFrameAvaliableNativeCallback _nativeCallback;
 
         [DllImport(LotusCameraLib.lotus_camera)]
         internal static extern int photo_capture_create(int cameraId);
@@ -157,7 +162,7 @@ namespace Lotus
 
         public static PhotoCapture CreateNewInstance(int cameraId)
         {
-            Debug.Log("VideoCapture - CreateNewInstance");
+            Debug.Log("PhotoCapture - CreateNewInstance");
             // The Java service must set up its JNI environment before the native capture object is
             // created; on other platforms this step does nothing.
             CameraServer.Init();
@@ -171,6 +176,7 @@ namespace Lotus
         {
             _cppObjId = cppObjId;
             _callback = null;
+            _nativeCallback = OnPhotoFrameAvaliable;
         }
         public void
         Dispose()
@@ -244,10 +250,9 @@ namespace Lotus
             // OnPhotoFrameAvaliable before this method returns. A second call replaces any
             // callback still pending.
             _callback = frameAvaliableCallback;
-            // The method group creates a new delegate each call, and nothing here keeps a
-            // reference to it, so it may be collected while the native side still holds the
-            // function pointer.
-            return photo_capture_takePhotoAsync(_cppObjId, OnPhotoFrameAvaliable);
+            // The instance keeps the native delegate, so it stays alive while the native side
+            // holds the function pointer.
+            return photo_capture_takePhotoAsync(_cppObjId, _nativeCallback);
         }
 
         public int

@@ -78,6 +78,30 @@ namespace Lotus.Tests
         }
 
         [Fact]
+        public void LogShowsTheNativeLinesThatMatchAFilter()
+        {
+            using (var photo = PhotoCapture.CreateNewInstance(0))
+            {
+                try
+                {
+                    LotusLog.Enable(true);
+                    LotusLog.AddFilter("openCamera");
+                    var output = CaptureOutput(() =>
+                    {
+                        photo.OpenCamera();
+                        photo.SupportedPreviewResolutions();
+                    });
+                    Assert.StartsWith("lotus-camera: photo_capture_openCamera(", output);
+                    Assert.DoesNotContain("supportedPreviewSize", output);
+                }
+                finally
+                {
+                    LotusLog.Enable(false);
+                }
+            }
+        }
+
+        [Fact]
         public void CameraServerInitCallsTheJavaServiceOnlyOnAndroid()
         {
             try
