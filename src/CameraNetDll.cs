@@ -273,7 +273,8 @@ namespace Lotus
         /// </summary>
         private void OnPhotoFrameAvaliable(System.IntPtr frameData, int width, int height, int format, int size)
         {
-            if (_callback != null)
+            OnPhotoFrameAvaliableCallback callback = _callback;
+            if (callback != null)
             {
                 CameraFrame.Resolution resolution = new CameraFrame.Resolution()
                 {
@@ -293,10 +294,10 @@ namespace Lotus
                 Marshal.Copy(frameData, data, 0, size);
                 frame._data = data;
                 frame._dataSize = size;
-                _callback(frame);
-                // Cleared after the first delivery, so each TakePhotoAsync call reports at most
-                // one photo; a later native callback with no new request is ignored.
+                // Cleared before the delivery, so each TakePhotoAsync call reports at most one
+                // photo, and a callback that asks for the next photo keeps its request.
                 _callback = null;
+                callback(frame);
             }
         }
     };

@@ -49,6 +49,13 @@ namespace Lotus.Tests
                 Assert.Equal((int)CameraFrame.PixelFormat.RGBA, frame._format);
                 Assert.Equal(640 * 480 * 4, frame._dataSize);
                 Assert.Equal(frame._dataSize, frame._data.Length);
+                // A callback that asks for the next photo gets it.
+                var photos = 0;
+                var second = new ManualResetEventSlim();
+                PhotoCapture.OnPhotoFrameAvaliableCallback next = null;
+                next = photoFrame => { if (++photos == 1) photo.TakePhotoAsync(next); else second.Set(); };
+                Assert.Equal(0, photo.TakePhotoAsync(next));
+                Assert.True(second.Wait(2000));
                 Assert.Equal(0, photo.DisablePreview());
                 Assert.Equal(0, photo.CloseCamea());
                 GC.KeepAlive(onStart);
