@@ -51,9 +51,9 @@ namespace Lotus
         {
             if (Application.platform == RuntimePlatform.Android)
             {
-                using (var camerass = new AndroidJavaClass("com.evritra.lotus.CameraService"))
+                using (var cameraService = new AndroidJavaClass("com.evritra.lotus.CameraService"))
                 {
-                    using (var instance = camerass.CallStatic<AndroidJavaObject>("GetInstance"))
+                    using (var instance = cameraService.CallStatic<AndroidJavaObject>("GetInstance"))
                     {
                         instance.Call<int>("InitJNIEnv");
                     }
