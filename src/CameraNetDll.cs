@@ -140,7 +140,7 @@ namespace Lotus
         internal static extern bool photo_capture_supportedPreviewSize(int objId, out int width, out int height);
 
         [DllImport(LotusCameraLib.lotus_camera)]
-        internal static extern int photo_capture_setPreviewSize(int objId, int widht, int height);
+        internal static extern int photo_capture_setPreviewSize(int objId, int width, int height);
 
         [DllImport(LotusCameraLib.lotus_camera)]
         internal static extern bool photo_capture_supportedPixelFormat(int objId, out CameraFrame.PixelFormat pixelFormat);
@@ -326,7 +326,7 @@ namespace Lotus
         internal static extern bool video_capture_supportedPreviewSize(int objId, out int width, out int height);
 
         [DllImport(LotusCameraLib.lotus_camera)]
-        internal static extern int video_capture_setPreviewSize(int objId, int widht, int height);
+        internal static extern int video_capture_setPreviewSize(int objId, int width, int height);
 
         [DllImport(LotusCameraLib.lotus_camera)]
         internal static extern int video_capture_setPreviewFps(int objId, int fps);
